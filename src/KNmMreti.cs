@@ -303,20 +303,24 @@ namespace KNmMretiBD
         }
 
         /// <summary>
-        /// Must be called before any other member. Each call replaces the channel and keeps the
-        /// values so a reconnect can reuse them.
+        /// Must be called before any other member. Each call aborts and replaces the channel and
+        /// keeps the values so a reconnect can reuse them.
         /// </summary>
         public void Set_Appserver(string valueA, string valueB)
         {
             g_valueA = valueA;
             g_valueB = valueB;
+            if (com != null)
+            {
+                ((System.ServiceModel.IClientChannel)com).Abort();
+            }
             com = new ServiceWrapper<KNmMretiBD.ServiceReference.IKactusServiceContract>(valueA, valueB).Channel;
         }
 
         /// <summary>
         /// Saves the login payload before the call so a later reconnect can repeat it, even if this
-        /// attempt fails. A connection drop or timeout does not throw here. It returns 0 with the
-        /// exception text in p_txtError and 0 in p_data_out.
+        /// attempt fails. A connection drop or timeout does not throw here. It returns the failure
+        /// code 1 with the exception text in p_txtError and 0 in p_data_out.
         /// </summary>
         public  int ProgramLogin(object p_data_in, out object p_data_out, out string p_txtError)
         {
@@ -338,13 +342,13 @@ namespace KNmMretiBD
             {
                 p_data_out = 0;
                 p_txtError = ex.Message;
-                return 0;
+                return 1;
             }
             catch (System.TimeoutException ex)
             {
                 p_data_out = 0;
                 p_txtError = ex.Message;
-                return 0;
+                return 1;
             }
             catch (Exception ex)
             {

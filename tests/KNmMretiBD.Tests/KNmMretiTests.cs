@@ -73,6 +73,8 @@ namespace KNmMretiBD.Tests
             Assert.Equal(new object[] { "ana" }, salida);
             Assert.Equal(1, Login(""));
             Assert.Equal("Usuario o clave vacíos", error);
+            ReiniciarHost();
+            Assert.Equal(1, Login("ana"));
         }
 
         [Fact]
