@@ -15,7 +15,7 @@ namespace KNmMretiBD
         /// Members listed here are the login and utility calls. The AS_ data operations reach COM
         /// clients through IAppServer, which the class also implements.
         /// </summary>
-        void Set_Appserver(string valueA, string valueB);
+        void Set_Appserver(string server, string service);
         int ProgramLogin(object p_data_in, out object p_data_out, out string p_txtError);
         int Generic(object pDataIN, out object pDataOUT);
         DateTime BuscarFechaServidor();

@@ -35,8 +35,8 @@ namespace KNmMretiBD
         object g_data_in = null;
         object g_data_out = null;
         string g_Txterror = null;
-        string g_valueA = null;
-        string g_valueB = null;
+        string g_server = null;
+        string g_service = null;
 
         public KNmMreti()
         {
@@ -52,7 +52,7 @@ namespace KNmMretiBD
         {
 
             // The new channel must exist before the login, because ProgramLogin uses com.
-            this.Set_Appserver(g_valueA, g_valueB);
+            this.Set_Appserver(g_server, g_service);
             int opcionIni = this.ProgramLogin(g_data_in, out g_data_out, out g_Txterror);
             if (opcionIni == 1)
             {
@@ -306,15 +306,15 @@ namespace KNmMretiBD
         /// Must be called before any other member. Each call aborts and replaces the channel and
         /// keeps the values so a reconnect can reuse them.
         /// </summary>
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string server, string service)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_server = server;
+            g_service = service;
             if (com != null)
             {
                 ((System.ServiceModel.IClientChannel)com).Abort();
             }
-            com = new ServiceWrapper<KNmMretiBD.ServiceReference.IKactusServiceContract>(valueA, valueB).Channel;
+            com = new ServiceWrapper<KNmMretiBD.ServiceReference.IKactusServiceContract>(server, service).Channel;
         }
 
         /// <summary>
