@@ -116,11 +116,11 @@ namespace KNmMretiBD
             }
             try
             {
-                object cgras = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref objArrayIN, ref OwnerData);
+                object result = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref objArrayIN, ref OwnerData);
                 // Params is cleared to an empty string after a successful call. The service's
                 // changes to the array are never passed back to the caller.
                 Params = "";
-                return cgras;
+                return result;
             }
             catch (System.ServiceModel.FaultException ex)
             {
@@ -130,16 +130,16 @@ namespace KNmMretiBD
             catch (System.ServiceModel.CommunicationException)
             {
                 InicializaServer();
-                object cgras = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref objArrayIN, ref OwnerData);
+                object result = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref objArrayIN, ref OwnerData);
                 Params = "";
-                return cgras;
+                return result;
             }
             catch (System.TimeoutException ex)
             {
                 InicializaServer();
-                object cgras = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref objArrayIN, ref OwnerData);
+                object result = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref objArrayIN, ref OwnerData);
                 Params = "";
-                return cgras;
+                return result;
             }
             catch (System.Exception ex)
             {
@@ -458,9 +458,9 @@ namespace KNmMretiBD
         {
             try
             {
-                object[] objArrayIN1 = (object[])pArrPrograma;
+                object[] objArrayIN = (object[])pArrPrograma;
                 object[] objArrayOUT;
-                com.BuscarPathProgramaArreglo(objArrayIN1, pStParams, pStTipUsua, pStCodUsua, out objArrayOUT);
+                com.BuscarPathProgramaArreglo(objArrayIN, pStParams, pStTipUsua, pStCodUsua, out objArrayOUT);
                 pDataOUT = objArrayOUT;
             }
             catch (System.ServiceModel.FaultException ex)
@@ -490,8 +490,8 @@ namespace KNmMretiBD
         {
             try
             {
-                object[] objArrayIN1 = (object[])pDataIN;
-                int opcion = com.GenerarRMT(objArrayIN1);
+                object[] objArrayIN = (object[])pDataIN;
+                int opcion = com.GenerarRMT(objArrayIN);
                 return opcion;
             }
             catch (System.ServiceModel.FaultException ex)
