@@ -106,7 +106,7 @@ namespace KNmMretiBD
             if (CommandText == null) CommandText = "";
             if (Params is System.DBNull) Params = "";
             object[] objArrayIN;
-            if (Params is object[] && !(Params is System.DBNull))
+            if (Params is object[])
             {
                 objArrayIN = (object[])Params;
             }
@@ -491,8 +491,7 @@ namespace KNmMretiBD
             try
             {
                 object[] objArrayIN = (object[])pDataIN;
-                int opcion = com.GenerarRMT(objArrayIN);
-                return opcion;
+                return com.GenerarRMT(objArrayIN);
             }
             catch (System.ServiceModel.FaultException ex)
             {
@@ -606,7 +605,7 @@ namespace KNmMretiBD
                 }
                 else
                 {
-                    ((System.ServiceModel.ICommunicationObject)((System.ServiceModel.IClientChannel)this.com)).Close();
+                    ((System.ServiceModel.IClientChannel)this.com).Close();
                 }
             }
         }
