@@ -6,7 +6,7 @@ using KactusDiscovery;
 namespace KNmMretiBD
 {
     /// <summary>
-    /// KNmMreti coponent
+    /// KNmMreti component
     /// </summary>
     [ComVisible(true)]
     [Guid("C157B993-B2EC-478A-A0C4-E0D09D278FF2")]
